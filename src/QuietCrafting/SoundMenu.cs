@@ -369,4 +369,214 @@ namespace QuietCrafting
             }
         }
     }
+
+    /// <summary>
+    /// The /sounds menu: recent and saved sounds, each row with a mute toggle. One window is open
+    /// at a time, and the player's input is held while it is.
+    /// </summary>
+    internal sealed class SoundLogWindow : MonoBehaviour
+    {
+        private const int PageRows = 8;
+        private const float RowHeight = 64f, TrackHeight = 402f;
+        private static SoundLogWindow open;
+        private readonly PlayerInputHold inputHold = new PlayerInputHold();
+        private readonly RectTransform[] rows = new RectTransform[PageRows];
+        private readonly TextMeshProUGUI[] labels = new TextMeshProUGUI[PageRows];
+        private readonly Button[] muteButtons = new Button[PageRows], removeButtons = new Button[PageRows];
+        private NativeSoundTheme theme;
+        private Button recentTab, savedTab, pauseButton, clearButton, copyButton, masterButton, upButton, downButton;
+        private Image lamp;
+        private TMP_InputField search;
+        private RectTransform handle;
+        private SoundEntry[] recent = new SoundEntry[0];
+        private (string Name, string Text)[] listed = new (string, string)[0];
+        private bool showSaved, paused;
+        private int first, generation;
+
+        internal static void Show()
+        {
+            if (open)
+            {
+                open.gameObject.SetActive(true);
+                open.inputHold.Acquire();
+                return;
+            }
+            var root = new GameObject("QuietCrafting.SoundMenu", typeof(RectTransform), typeof(Canvas),
+                typeof(CanvasScaler), typeof(GraphicRaycaster));
+            DontDestroyOnLoad(root);
+            open = root.AddComponent<SoundLogWindow>();
+        }
+
+        internal static void Stretch(RectTransform rect)
+        {
+            rect.anchorMin = new Vector2(0f, 0f);
+            rect.anchorMax = new Vector2(1f, 1f);
+            rect.offsetMin = rect.offsetMax = new Vector2(0f, 0f);
+        }
+
+        private void Awake()
+        {
+            var canvas = GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            // Above the game's own interface.
+            canvas.sortingOrder = 5000;
+            var scaler = GetComponent<CanvasScaler>();
+            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+            scaler.referenceResolution = new Vector2(1920f, 1080f);
+            theme = new NativeSoundTheme();
+            // A new RectTransform is centred in its parent, so the window sits mid-screen.
+            RectTransform window = theme.Rect("Window", transform);
+            window.sizeDelta = new Vector2(960f, 760f);
+            theme.Image(window, theme.Frame, NativeSoundTheme.Red);
+            RectTransform tabs = theme.Place("Tabs", window, 36f, 10f, 480f, 86f);
+            recentTab = theme.PageTab(theme.Place("Recent", tabs, 0f, 0f, 220f, 86f), "Recent", SoundGlyph.Wave, () => SelectPage(false));
+            savedTab = theme.PageTab(theme.Place("Saved", tabs, 240f, 0f, 220f, 86f), "Saved", SoundGlyph.Bookmark, () => SelectPage(true));
+            lamp = theme.Image(theme.Place("Lamp", window, 560f, 40f, 28f, 28f), theme.Art.LampOn, NativeSoundTheme.Gold);
+            masterButton = theme.Button(theme.Place("Muting", window, 600f, 24f, 250f, 60f), "Muting", ToggleMuting);
+            theme.Button(theme.Place("Close", window, 872f, 20f, 64f, 64f), "", () => Destroy(gameObject), 0f, SoundGlyph.Close);
+
+            RectTransform page = theme.Place("Page", window, 24f, 96f, 912f, 640f);
+            theme.Image(page, theme.Paper, NativeSoundTheme.PaperColor);
+            search = theme.Search(theme.Place("Search", page, 20f, 18f, 480f, 60f));
+            search.onValueChanged.AddListener(_ => { first = 0; Refresh(); });
+            pauseButton = theme.Button(theme.Place("Pause", page, 516f, 18f, 140f, 60f), "Pause", TogglePause, 0f, SoundGlyph.Pause);
+            clearButton = theme.Button(theme.Place("Clear", page, 668f, 18f, 110f, 60f), "Clear", Clear, 0f, SoundGlyph.Trash);
+            copyButton = theme.Button(theme.Place("Copy", page, 790f, 18f, 104f, 60f), "Copy", Copy, 0f, SoundGlyph.Copy);
+
+            RectTransform list = theme.Place("List", page, 20f, 92f, 800f, 530f);
+            theme.Image(list, theme.Art.List, NativeSoundTheme.PaperColor);
+            for (int index = 0; index < PageRows; index++)
+            {
+                int row = index;
+                rows[row] = theme.Place("Row " + (row + 1), list, 8f, 8f + row * RowHeight, 784f, 60f);
+                labels[row] = theme.Text(theme.Place("Name", rows[row], 12f, 6f, 612f, 48f), "", 30f, NativeSoundTheme.Ink);
+                muteButtons[row] = theme.Button(theme.Place("Mute " + (row + 1), rows[row], 636f, 6f, 64f, 48f), "",
+                    () => Change(() => Plugin.SetMuted(listed[first + row].Name, !Plugin.IsSelectedMuted(listed[first + row].Name))),
+                    0f, SoundGlyph.Off);
+                removeButtons[row] = theme.Button(theme.Place("Remove " + (row + 1), rows[row], 710f, 6f, 64f, 48f), "",
+                    () => Change(() => Plugin.RemoveSaved(listed[first + row].Name)), 0f, SoundGlyph.Trash);
+            }
+            upButton = theme.Button(theme.Place("Up", page, 836f, 92f, 56f, 56f), "", () => Scroll(-PageRows), 0f, SoundGlyph.Up);
+            RectTransform track = theme.Place("Track", page, 846f, 156f, 36f, TrackHeight);
+            theme.Image(track, theme.ScrollTrack, NativeSoundTheme.Brown);
+            handle = theme.Place("Handle", track, 0f, 0f, 36f, TrackHeight);
+            theme.Image(handle, theme.ScrollHandle, NativeSoundTheme.Gold);
+            downButton = theme.Button(theme.Place("Down", page, 836f, 566f, 56f, 56f), "", () => Scroll(PageRows), 0f, SoundGlyph.Down);
+
+            recent = Plugin.History.Snapshot();
+            Refresh();
+            inputHold.Acquire();
+        }
+
+        private void Update()
+        {
+            // Rows are rebuilt when the mute state moved; otherwise the recent list follows new
+            // sounds unless it is paused.
+            if (generation != Plugin.SettingsGeneration)
+            {
+                Refresh();
+                return;
+            }
+            if (paused) return;
+            SoundEntry[] latest = Plugin.History.Snapshot();
+            if (latest.Length == recent.Length && (latest.Length == 0 || latest[0] == recent[0])) return;
+            recent = latest;
+            if (!showSaved) Refresh();
+        }
+
+        private void Refresh()
+        {
+            generation = Plugin.SettingsGeneration;
+            theme.SelectTab(recentTab, !showSaved);
+            theme.SelectTab(savedTab, showSaved);
+            foreach (Button tool in new[] { pauseButton, clearButton, copyButton }) tool.gameObject.SetActive(!showSaved);
+            pauseButton.name = paused ? "Play" : "Pause";
+            NativeSoundTheme.SetLabel(pauseButton, pauseButton.name);
+            theme.SetIcon(pauseButton, paused ? SoundGlyph.Play : SoundGlyph.Pause);
+            bool enabled = Plugin.MutingEnabled;
+            NativeSoundTheme.SetLabel(masterButton, enabled ? "Muting on" : "Muting off");
+            theme.SetToggle(masterButton, enabled);
+            lamp.sprite = enabled ? theme.Art.LampOn : theme.Art.LampOff;
+
+            string filter = search.text.Trim();
+            listed = (showSaved ? Plugin.SavedNames.Select(name => (name, name))
+                : recent.Select(entry => (entry.Name, entry.ToString())))
+                .Where(row => row.Item1.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
+                .ToArray();
+            // The last page is kept full when the list shrinks below the scrolled position.
+            first = Math.Max(0, Math.Min(first, listed.Length - PageRows));
+            for (int row = 0; row < PageRows; row++)
+            {
+                bool used = first + row < listed.Length;
+                rows[row].gameObject.SetActive(used);
+                if (!used) continue;
+                bool muted = Plugin.IsSelectedMuted(listed[first + row].Name);
+                labels[row].text = listed[first + row].Text;
+                theme.SetToggle(muteButtons[row], muted);
+                theme.SetIcon(muteButtons[row], muted ? SoundGlyph.Check : SoundGlyph.Off);
+                removeButtons[row].gameObject.SetActive(showSaved);
+            }
+            upButton.interactable = first > 0;
+            downButton.interactable = first + PageRows < listed.Length;
+            // The handle is as tall as the shown share of the list and moves down with the page.
+            float height = TrackHeight * Math.Min(1f, PageRows / (float)Math.Max(1, listed.Length));
+            handle.sizeDelta = new Vector2(handle.sizeDelta.x, height);
+            handle.anchoredPosition = new Vector2(0f,
+                -(TrackHeight - height) * first / Math.Max(1, listed.Length - PageRows));
+        }
+
+        private void SelectPage(bool saved)
+        {
+            showSaved = saved;
+            first = 0;
+            Refresh();
+        }
+
+        private void Scroll(int rowCount)
+        {
+            first += rowCount;
+            Refresh();
+        }
+
+        private void TogglePause()
+        {
+            paused = !paused;
+            if (!paused) recent = Plugin.History.Snapshot();
+            Refresh();
+        }
+
+        private void Clear()
+        {
+            Plugin.History.Clear();
+            recent = new SoundEntry[0];
+            Refresh();
+        }
+
+        private void Copy()
+        {
+            GUIUtility.systemCopyBuffer = string.Join("\n", listed.Select(row => row.Text));
+        }
+
+        private void ToggleMuting()
+        {
+            Change(() => Plugin.MutingEnabled = !Plugin.MutingEnabled);
+        }
+
+        /// <summary>
+        /// A settings write that fails leaves the old state and is reported, not thrown into the UI.
+        /// </summary>
+        private void Change(Action change)
+        {
+            try { change(); }
+            catch (Exception exception) { Plugin.Warn("Could not save sound settings: " + exception.Message); }
+            Refresh();
+        }
+
+        private void OnDestroy()
+        {
+            inputHold.Release();
+            theme?.Dispose();
+            if (open == this) open = null;
+        }
+    }
 }

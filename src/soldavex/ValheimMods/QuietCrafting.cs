@@ -428,7 +428,7 @@ namespace soldavex.ValheimMods
         void OnDestroy()
         {
             // Removes every patch registered under this plugin's GUID.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
 
         public static QuietCrafting GetInstance()
