@@ -398,7 +398,6 @@ namespace QuietCrafting
             if (open)
             {
                 open.gameObject.SetActive(true);
-                open.inputHold.Acquire();
                 return;
             }
             var root = new GameObject("QuietCrafting.SoundMenu", typeof(RectTransform), typeof(Canvas),

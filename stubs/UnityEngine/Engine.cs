@@ -41,8 +41,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => id;
 
-        public override string ToString() => name;
-
         public static void Destroy(Object value)
         {
             if (!value) return;
@@ -79,8 +77,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] types)
         {
@@ -144,9 +140,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
@@ -157,7 +151,7 @@ namespace UnityEngine
         private Transform parentTransform;
 
         public Vector3 position { get; set; }
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
 
@@ -168,7 +162,6 @@ namespace UnityEngine
             value?.children.Add(this);
         }
 
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string childName) => children.FirstOrDefault(child => child.name == childName);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
@@ -232,28 +225,25 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
+        public void Play() { }
     }
 
     public sealed class Sprite : Object
     {
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Texture2D texture { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
             uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new Sprite { texture = texture, pixelsPerUnit = pixelsPerUnit, border = border };
+            new Sprite { pixelsPerUnit = pixelsPerUnit, border = border };
     }
 
     public sealed class Texture2D : Object
     {
-        private Color32[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { pixels = new Color32[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
+        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -267,7 +257,7 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) { }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -276,10 +266,10 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum SpriteMeshType { FullRect, Tight }
-    public enum KeyCode { None, LeftAlt }
+    public enum FilterMode { Point }
+    public enum TextureWrapMode { Clamp }
+    public enum SpriteMeshType { FullRect }
+    public enum KeyCode { LeftAlt }
 
     public static class GUIUtility
     {

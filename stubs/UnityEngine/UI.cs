@@ -49,7 +49,7 @@ namespace UnityEngine.UI
     public sealed class RectMask2D : EventSystems.UIBehaviour { }
     public sealed class CanvasScaler : EventSystems.UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScaleMode { ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; }
     }
@@ -57,12 +57,12 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+        public Color highlightedColor, pressedColor, disabledColor;
     }
 
     public struct Navigation
     {
-        public enum Mode { None, Automatic }
+        public enum Mode { None }
         public Mode mode;
     }
 
@@ -73,12 +73,12 @@ namespace UnityEngine.UI
 
     public class Selectable : EventSystems.UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap }
-        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+        public enum Transition { None, SpriteSwap }
+        protected enum SelectionState { Normal, Pressed, Disabled }
 
         public ColorBlock colors { get; set; }
-        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
-        public Transition transition { get; set; } = Transition.ColorTint;
+        public Navigation navigation { get; set; }
+        public Transition transition { get; set; }
         public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get; set; }
         public bool interactable { get; set; } = true;
@@ -119,8 +119,8 @@ namespace TMPro
     using UnityEngine.TextCore;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { Left, Center, Right }
-    public enum TextOverflowModes { Overflow, Truncate }
+    public enum TextAlignmentOptions { Left, Center }
+    public enum TextOverflowModes { Truncate }
 
     public sealed class TMP_Character
     {
@@ -168,7 +168,7 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
         public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
         private string value = "";
 
