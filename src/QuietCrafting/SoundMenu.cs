@@ -209,7 +209,7 @@ namespace QuietCrafting
             label.enableAutoSizing = true;
             // Auto-sizing may shrink text to 60% of size, but never below 14 unless size itself is
             // smaller.
-            label.fontSizeMin = Mathf.Min(14f, size * 0.6f);
+            label.fontSizeMin = Mathf.Max(Mathf.Min(14f, size), size * 0.6f);
             label.fontSizeMax = size;
             label.overflowMode = TextOverflowModes.Truncate;
             if (outlined)

@@ -210,6 +210,17 @@ namespace QuietCrafting.Tests
         }
 
         [Fact]
+        public void CopyComponentToGameObjectSetsTheDestinationComponent()
+        {
+            Start();
+            var forge = new GameObject("forge", typeof(CraftingStation)).GetComponent<CraftingStation>();
+            forge.m_name = "$piece_forge";
+            var destination = new GameObject("copy");
+            Assert.True(soldavex.ValheimMods.Utils.CopyComponentToGameObject(forge, ref destination));
+            Assert.Equal("$piece_forge", destination.GetComponent<CraftingStation>().m_name);
+        }
+
+        [Fact]
         public void V9_DestroyingThePluginRemovesItsPatches()
         {
             Start("[Misc]", "Windmill Volume = 40");

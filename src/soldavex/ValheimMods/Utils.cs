@@ -219,7 +219,7 @@ namespace soldavex.ValheimMods {
                 return false;
             }
             
-            var copycomponent = (Component)Activator.CreateInstance(type);
+            var copycomponent = copy;
             if (copycomponent == null) {
                 l.Debug("Destination component is null");
                 return false;
