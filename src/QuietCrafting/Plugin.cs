@@ -21,7 +21,7 @@ public sealed class Plugin : BaseUnityPlugin {
     private static ConfigEntry<bool> logSounds;
     private static ManualLogSource log;
     private static volatile SoundCatalog catalog =
-        new SoundCatalog("WoodcuttingTable2; ElvenCraftingTable1", string.Empty);
+        new SoundCatalog(DefaultSettings.MutedClips, string.Empty);
     private static ConfigEntry<string> mutedClips;
     private static ConfigEntry<string> savedClips;
     private static ConfigFile configFile;
@@ -38,7 +38,7 @@ public sealed class Plugin : BaseUnityPlugin {
         modEnabled = Config.Bind("General", "Enabled", true,
             "Enable selective sound muting.");
         mutedClips = Config.Bind("Sounds", "MutedClips",
-            "WoodcuttingTable2; ElvenCraftingTable1",
+            DefaultSettings.MutedClips,
             "Exact AudioClip names to silence, separated by semicolons. " +
             "Case insensitive. Example: WoodcuttingTable2; ElvenCraftingTable1. " +
             "Empty means mute nothing. Use /sounds in chat to discover names " +
@@ -61,8 +61,8 @@ public sealed class Plugin : BaseUnityPlugin {
             log.LogInfo("Updated the original 0.1.0 preset to " +
                 "WoodcuttingTable2; ElvenCraftingTable1.");
         }
-        if (defaultsRevision.Value < 1) {
-            defaultsRevision.Value = 1;
+        if (defaultsRevision.Value < DefaultSettings.Revision) {
+            defaultsRevision.Value = DefaultSettings.Revision;
         }
         savedClips = Config.Bind("Sounds", "SavedClips", string.Empty,
             "Sounds remembered in the sound menu's Saved sounds tab, including " +
@@ -116,19 +116,19 @@ public sealed class Plugin : BaseUnityPlugin {
         }
 
         Type[] nestedTypes = audioManager.GetNestedTypes(
-            System.Reflection.BindingFlags.NonPublic |
-            System.Reflection.BindingFlags.Public);
+            BindingFlags.NonPublic |
+            BindingFlags.Public);
         // Finds the nested types that hold clip and volume fields, then their parameterless void
         // methods named after PlayOneShot. Exactly one must match.
         MethodInfo[] queueCallbacks = nestedTypes
             .Where(type => type.GetField("clip",
-                System.Reflection.BindingFlags.Public |
-                System.Reflection.BindingFlags.NonPublic |
-                System.Reflection.BindingFlags.Instance)?.FieldType == typeof(AudioClip) &&
+                BindingFlags.Public |
+                BindingFlags.NonPublic |
+                BindingFlags.Instance)?.FieldType == typeof(AudioClip) &&
                 type.GetField("volume",
-                    System.Reflection.BindingFlags.Public |
-                    System.Reflection.BindingFlags.NonPublic |
-                    System.Reflection.BindingFlags.Instance)?.FieldType == typeof(float))
+                    BindingFlags.Public |
+                    BindingFlags.NonPublic |
+                    BindingFlags.Instance)?.FieldType == typeof(float))
             .SelectMany(AccessTools.GetDeclaredMethods)
             .Where(method => method.Name.StartsWith("<PlayOneShot>b__", StringComparison.Ordinal) &&
                 method.ReturnType == typeof(void) && method.GetParameters().Length == 0)
@@ -156,8 +156,8 @@ public sealed class Plugin : BaseUnityPlugin {
 
         try {
             MethodInfo update = audioManager.GetMethod("Update",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
-                System.Reflection.BindingFlags.NonPublic);
+                BindingFlags.Instance | BindingFlags.Public |
+                BindingFlags.NonPublic);
             if (update != null) {
                 // Update is transpiled but gets no prefix, so looping sounds follow the current
                 // volumes.
@@ -193,7 +193,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// __0 is the first argument. HasAudioParameters only admits methods whose first parameter is
     /// an AudioClip.
     /// </summary>
-    private static void FilterSound(AudioClip __0, System.Reflection.MethodBase __originalMethod) {
+    private static void FilterSound(AudioClip __0, MethodBase __originalMethod) {
         ApplyFilter(__0, __originalMethod.Name);
     }
 
