@@ -118,7 +118,7 @@ namespace QuietCrafting
                 string glyphs = new string(Enumerable.Range(32, 95).Select(code => (char)code).ToArray());
                 ownedFont.TryAddCharacters(glyphs, out string missing, false);
                 if (!string.IsNullOrEmpty(missing)) Plugin.Warn("Menu font lacks printable characters: " + missing);
-                Plugin.Report("Sound menu font: " + atlas_count(atlases) +
+                Plugin.Report("Sound menu font: " + AtlasCount(atlases) +
                     " private atlas texture(s); dynamic glyph updates are isolated from the game font.");
 
                 float ascent = 0f, descent = 0f;
@@ -158,7 +158,7 @@ namespace QuietCrafting
             Plugin.Report("Sound menu theme: gold frame, upright tabs; native pressed artwork=" +
                 (bool)pressedButton + ", font=" + font?.name + ".");
             Sprite Find(string name) { return sprites.FirstOrDefault(sprite => sprite && sprite.name == name); }
-            int atlas_count(Texture2D[] list) { return list.Count(atlas => atlas); }
+            int AtlasCount(Texture2D[] list) { return list.Count(atlas => atlas); }
         }
 
         internal RectTransform Rect(string name, Transform parent)
@@ -263,7 +263,7 @@ namespace QuietCrafting
 
         internal void SetToggle(Button button, bool enabled)
         {
-            ((SoundMenuButton)button).SetPressedFace((bool)pressedButton, enabled);
+            ((SoundMenuButton)button).SetPressedFace(pressedButton, enabled);
             // Without pressed artwork the button keeps its color-tint transition.
             if (!pressedButton) return;
             var image = button.GetComponent<Image>();

@@ -151,19 +151,19 @@ namespace QuietCrafting
             }
 
             // One pixel of dark outline, transparent everywhere else.
-            for (int y = 0; y < 24; y++) for (int x = 0; x < 24; x++)
+            for (int x = 0; x < 24; x++) for (int y = 0; y < 24; y++)
             {
                 bool nearby = false;
-                // Scans the 3×3 neighbourhood around mask row x, column y, clamped at the edges.
+                // Scans the 3×3 neighbourhood around mask row y, column x, clamped at the edges.
                 // Any set mask pixel there puts this pixel on the outline.
-                for (int yy = Math.Max(0, x - 1);
-                    yy <= Math.Min(23, x + 1); yy++) for (int xx =
-                    Math.Max(0, y - 1); xx <= Math.Min(23, y + 1); xx++)
+                for (int yy = Math.Max(0, y - 1);
+                    yy <= Math.Min(23, y + 1); yy++) for (int xx =
+                    Math.Max(0, x - 1); xx <= Math.Min(23, x + 1); xx++)
                     nearby |= mask[yy * 24 + xx];
                 // Mask rows run top-down in drawing coordinates, but Texture2D rows start at the
-                // bottom. Mask row x is therefore written to texture row 23 - x so glyphs appear
+                // bottom. Mask row y is therefore written to texture row 23 - y so glyphs appear
                 // upright.
-                pixels[(24 - x - 1) * 24 + y] = mask[x * 24 + y] ?
+                pixels[(24 - y - 1) * 24 + x] = mask[y * 24 + x] ?
                     C(255, 235, 184) : nearby ? C(57, 34, 24) :
                     new Color32(0, 0, 0, 0);
             }
