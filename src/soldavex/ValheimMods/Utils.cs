@@ -148,7 +148,7 @@ namespace soldavex.ValheimMods {
 
         public static float GetSolidHeight(Vector3 p) {
             // m_solidRayMask is private, so it is read through Traverse.
-            int m_solidRayMask = (int)HarmonyLib.Traverse.Create(ZoneSystem.instance).Field("m_solidRayMask").GetValue();
+            int m_solidRayMask = (int)Traverse.Create(ZoneSystem.instance).Field("m_solidRayMask").GetValue();
             float result = 0f;
             // The ray starts 1000 units above p and travels 2000 down, covering 1000 units both
             // above and below the point. Hits on rigidbody colliders are ignored.
@@ -219,20 +219,10 @@ namespace soldavex.ValheimMods {
                 return false;
             }
             
-            var copycomponent = copy;
-            if (copycomponent == null) {
-                l.Debug("Destination component is null");
-                return false;
-            }
-            if (copycomponent == null) {
-                l.Debug("Boxed component is null");
-                return false;
-            }
             foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
             {
-                field.SetValue(copycomponent, field.GetValue(original));
+                field.SetValue(copy, field.GetValue(original));
             }
-            copy = copycomponent;
             return true;
         }
 
@@ -245,7 +235,7 @@ namespace soldavex.ValheimMods {
             System.Type t = original.GetType();
             System.Type tTarget = target.GetType();
 
-            if (t == null) { l.Warning("Copy Object: Source object is null"); var foo = Activator.CreateInstance(t); return false; }
+            if (t == null) { l.Warning("Copy Object: Source object is null"); return false; }
             if (tTarget == null) { l.Warning("Copy Object: Destination object is null"); return false; }
             if (tTarget != t) { l.Warning("Copy Object: Source and destination components are different types"); return false; }
 
